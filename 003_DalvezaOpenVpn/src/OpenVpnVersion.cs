@@ -52,9 +52,9 @@ namespace Dalveza.OpenVpn {
       versionString = versionString.Replace("\r\n", "\n");
       _versionString = versionString;
       // Because of Multiline, ^ and $ bind to single lines. The whole pattern, from the
-      // application name to the "built on" date, must therefore fit on one line, though it may be
-      // any line of the input.
-      Regex rx = new Regex(@"^(?<name>\S+)\s+(?<version>\S+)\s*(\[git:(?<branch>\S+)\/(?<commit>\S+)\])?\s*(?<gnuarch>\S+)\s*(\s*\[(?<feature>[^\]]+)\])*\s*built on (?<month>\S+)\s+(?<day>\d{1,2})\s+(?<year>\d{4})$", RegexOptions.Multiline);
+      // application name to the optional "built on" date (OpenVPN 2.6 prints none), must
+      // therefore fit on one line, though it may be any line of the input.
+      Regex rx = new Regex(@"^(?<name>\S+)\s+(?<version>\S+)\s*(\[git:(?<branch>\S+)\/(?<commit>\S+)\])?\s*(?<gnuarch>\S+)\s*(\s*\[(?<feature>[^\]]+)\])*\s*(built on (?<month>\S+)\s+(?<day>\d{1,2})\s+(?<year>\d{4}))?$", RegexOptions.Multiline);
       Match m = rx.Match(versionString);
       if (!m.Success) {
         throw new ArgumentException(Resources.Localization.OpenVpnVersion_Invalid_version_string + " : " + versionString, "versionString");

@@ -12,6 +12,7 @@ using Dalveza.OpenVpn;
 using Dalveza.Server.Models;
 using Dalveza.Server.OpenVpn;
 using Microsoft.EntityFrameworkCore;
+using LogLevels = Dalveza.Logger.LogLevels;
 
 namespace Dalveza.Server
 {

@@ -260,8 +260,9 @@ namespace Dalveza.Server
         
         /// <summary>
         /// Runs "easyrsa init-pki" and then copies the OpenSSL config and x509-types templates from
-        /// the application base directory. File.Copy is used without overwrite, so it throws if any
-        /// target already exists; callers only invoke this when EasyRsaDirectory is missing.
+        /// the application base directory. The config overwrites the one that Easy-RSA 3.1 writes
+        /// into the PKI; the x509-types copies are made without overwrite, so they throw if a target
+        /// already exists; callers only invoke this when EasyRsaDirectory is missing.
         /// </summary>
         private static void InitializePki() {
             Logger.Logger.WriteLine(LogLevels.Info, "ixlera.server.crypto", "Initializing PKI");
@@ -299,7 +300,10 @@ namespace Dalveza.Server
             process.Start();
             process.WaitForExit();
 
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "openssl-easyrsa.cnf"), Path.Combine(EasyRsaDirectory, "openssl-easyrsa.cnf"));
+            // Easy-RSA 3.1 writes a vars file into the PKI, which later runs in the PKI find twice
+            // (PKI and working directory) and stop at; the one beside easyrsa serves instead.
+            File.Delete(Path.Combine(EasyRsaDirectory, "vars"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "openssl-easyrsa.cnf"), Path.Combine(EasyRsaDirectory, "openssl-easyrsa.cnf"), true);
             new DirectoryInfo(Path.Combine(EasyRsaDirectory, "x509-types")).Create();
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "x509-types", "ca"), Path.Combine(EasyRsaDirectory, "x509-types", "ca"));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "x509-types", "client"), Path.Combine(EasyRsaDirectory, "x509-types", "client"));

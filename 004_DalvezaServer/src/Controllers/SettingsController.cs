@@ -5,6 +5,7 @@ using Dalveza.Server.Helpers;
 using Dalveza.Server.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc.Rendering;
+using LogLevels = Dalveza.Logger.LogLevels;
 
 namespace Dalveza.Server.Controllers
 {

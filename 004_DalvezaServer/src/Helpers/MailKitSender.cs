@@ -14,8 +14,8 @@ namespace Dalveza.Server.Helpers
 
             var email = new MimeMessage();
 
-            email.From.Add(new MailboxAddress(from));
-            email.To.Add(new MailboxAddress(to));
+            email.From.Add(MailboxAddress.Parse(from));
+            email.To.Add(MailboxAddress.Parse(to));
             email.Subject = subject;
 
             var part = new TextPart("plain")

@@ -90,7 +90,7 @@ namespace Dalveza.Server.OpenVpn {
             // OpenVpnWaiter does after the password file is gone.
             _process.ManagementHold = true;
             _process.ManagementQueryPasswords = true;
-            _process.Server = new Route("10.0.8.0", "255.255.255.0");
+            _process.Server = new Route("10.0.8.0", "255.255.255.0", "10.0.8.1", null);
             _process.Ping = 10;
             _process.GenerateAuthenticationToken = true;
             // A lifetime of 0 lets generated auth tokens last for the whole session, so
@@ -110,7 +110,7 @@ namespace Dalveza.Server.OpenVpn {
             };
 
             _process.OnOutputDataReceived += (sender, args) => {
-                _management?.LogReceived?.Invoke(sender, new LogEventArgs(new Log(Dalveza.OpenVpn.LogLevels.INFO, (ulong)DateTime.UtcNow.ToFileTimeUtc(), args.Data)));
+                _management?.LogReceived?.Invoke(sender, new LogEventArgs(new Log(Dalveza.OpenVpn.LogLevels.Informational, (ulong)DateTime.UtcNow.ToFileTimeUtc(), args.Data)));
                 Logger.WriteLine(LogLevels.DEBUG, "qstvpn.server.openvpn.stdout", args.Data ?? "");
             };
             _process.OnErrorDataReceived += (sender, args) => Logger.WriteLine(LogLevels.DEBUG, "qstvpn.server.openvpn.stderr", args.Data ?? "");
@@ -279,7 +279,7 @@ namespace Dalveza.Server.OpenVpn {
                 if (_management is null) {
                     _process?.Close();
                 } else {
-                    _management.Signal(Signals.SigTerm);
+                    _management.Signal(Signals.Terminate);
                 }
             }
             catch (Exception) { }
