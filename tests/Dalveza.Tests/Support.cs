@@ -54,6 +54,19 @@ namespace Dalveza.Tests
             }
         }
 
+        public static bool Listening(int port)
+        {
+            try
+            {
+                using var client = new System.Net.Sockets.TcpClient("127.0.0.1", port);
+                return true;
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
+                return false;
+            }
+        }
+
         public static string ReadShared(string path) =>
             File.Exists(path) ? new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd() : "";
 

@@ -41,18 +41,15 @@ namespace Dalveza.Server.OpenVpn {
 
         internal void OnClientConnected(object sender, ClientEventArgs e) {
             var client = new ClientModel(e.ClientId, e.Environment);
-            // A client that re-authenticates its session keeps what it had; the password it sends
-            // then may be the token OpenVPN gave it (--auth-gen-token).
-            bool known = Clients.TryGetValue(e.ClientId, out var existing) && existing.Authorized &&
-                         existing.Environment.GetValueOrDefault("username") == e.Environment.GetValueOrDefault("username");
-            if (known) {
+            // A client that re-authenticates its session keeps its connection and byte counts.
+            if (Clients.TryGetValue(e.ClientId, out var existing)) {
                 client.Connected = existing.Connected;
                 client.ConnectionDate = existing.ConnectionDate;
                 client.Statistics = existing.Statistics;
             }
 
             Clients[e.ClientId] = client;
-            if (known || Authenticate(e.Environment.GetValueOrDefault("username"), e.Environment.GetValueOrDefault("password"))) {
+            if (Authenticate(e.Environment.GetValueOrDefault("username"), e.Environment.GetValueOrDefault("password"))) {
                 Logger.WriteLine(LogLevels.Info, LogTag, $"Client {e.ClientId} ({client.Username}) authorized.");
                 client.Authorize();
                 _management.ClientAuthenticate(e.ClientId, e.KeyId ?? 0);
@@ -63,14 +60,16 @@ namespace Dalveza.Server.OpenVpn {
         }
 
         internal void OnClientEstablished(object sender, ClientEventArgs e) {
-            if (Clients.TryGetValue(e.ClientId, out var client)) {
-                foreach (var variable in e.Environment) {
-                    client.Environment[variable.Key] = variable.Value;
-                }
-
-                client.Connected = true;
-                client.ConnectionDate = DateTime.Now;
+            // A client that comes back with the token OpenVPN gave it (--auth-gen-token) is let in
+            // by OpenVPN itself, without a CONNECT.
+            var client = Clients.GetOrAdd(e.ClientId, id => new ClientModel(id, new Dictionary<string, string>()));
+            foreach (var variable in e.Environment) {
+                client.Environment[variable.Key] = variable.Value;
             }
+
+            client.Authorize();
+            client.Connected = true;
+            client.ConnectionDate = DateTime.Now;
         }
 
         internal void OnClientDisconnected(object sender, ClientEventArgs e) {
