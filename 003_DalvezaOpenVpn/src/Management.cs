@@ -28,7 +28,7 @@ namespace Dalveza.OpenVpn {
     private Timer _statisticsTimer;
     private bool _authenticated;
     private ClientEventArgs _pendingClient;
-    private string _pendingClientAction;
+    private ClientActions _pendingClientAction;
 
     /// <summary>
     ///   Log lines; invoked from here and by the owner for the daemon's standard output.
@@ -189,26 +189,32 @@ namespace Dalveza.OpenVpn {
                 _pendingClient.Environment[variable.Substring(0, equals)] = variable.Substring(equals + 1);
               }
             }
-          } else if (parts[0] == "CONNECT" || parts[0] == "REAUTH" || parts[0] == "ESTABLISHED" || parts[0] == "DISCONNECT") {
-            _pendingClientAction = parts[0];
-            _pendingClient = new ClientEventArgs(uint.Parse(parts[1]), parts.Length > 2 ? uint.Parse(parts[2]) : (uint?) null, new Dictionary<string, string>());
+          } else {
+            _pendingClientAction = parts[0] switch {
+              "CONNECT" => ClientActions.Connecting,
+              "REAUTH" => ClientActions.Reauthenticating,
+              "ESTABLISHED" => ClientActions.Established,
+              "DISCONNECT" => ClientActions.Disconnected,
+              _ => ClientActions.None
+            };
+            _pendingClient = _pendingClientAction == ClientActions.None ? null : new ClientEventArgs(uint.Parse(parts[1]), parts.Length > 2 ? uint.Parse(parts[2]) : (uint?) null, new Dictionary<string, string>());
           }
           break;
       }
     }
 
-    private void RaiseClient(string action, ClientEventArgs args) {
+    private void RaiseClient(ClientActions action, ClientEventArgs args) {
       switch (action) {
-        case "CONNECT":
+        case ClientActions.Connecting:
           ClientConnected?.Invoke(this, args);
           break;
-        case "REAUTH":
+        case ClientActions.Reauthenticating:
           ClientReauthenticated?.Invoke(this, args);
           break;
-        case "ESTABLISHED":
+        case ClientActions.Established:
           ClientEstablished?.Invoke(this, args);
           break;
-        case "DISCONNECT":
+        case ClientActions.Disconnected:
           ClientDisconnected?.Invoke(this, args);
           break;
       }

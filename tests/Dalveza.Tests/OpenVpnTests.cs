@@ -188,7 +188,7 @@ namespace Dalveza.Tests
 
             Assert.Equal(new DateTime(1970, 1, 2), new Echo(86400, "hi").Timestamp);
             Assert.Equal($"{new DateTime(1970, 1, 1, 1, 0, 0)}: Warning - careful", new Log(LogLevels.Warning, 3600, "careful").ToString());
-            Assert.Equal($"{new DateTime(1970, 1, 1)}: Connected - SUCCESS - 10.0.8.1 /  - 1.2.3.4 -  - :", new State(0, States.Connected, "SUCCESS", "10.0.8.1", "1.2.3.4").ToString());
+            Assert.Equal($"{new DateTime(1970, 1, 1)}: Connected - SUCCESS - 10.0.8.1 /  - vpn.example.org - :", new State(0, States.Connected, "SUCCESS", "10.0.8.1", "vpn.example.org").ToString());
         }
     }
 }
