@@ -28,11 +28,8 @@ namespace SendGridSharp
 
     public class SendGridClient
     {
-        private readonly string _apiKey;
-
         public SendGridClient(string apiKey)
         {
-            _apiKey = apiKey;
         }
 
         /// <summary>

@@ -218,6 +218,9 @@ namespace Dalveza.Tests
             Assert.Equal("\"Username must be between 8 and 256 characters.\"", Get("/Settings/CheckUsernameLength?username=short"));
             Assert.Equal("true", Get("/Settings/CheckSmtpServerPort?useSendGrid=true&smtpServerPort=0"));
             Assert.Equal("\"LDAP server port must be a number between 1 and 65535.\"", Get("/Settings/CheckLdapServerPort?useLdap=true&ldapServerPort=0"));
+            Assert.Equal("\"User activation message needs to contain ${ACTIVATION_URL}.\"", Get("/Settings/CheckUserActivationMessage?userActivationMessage=Activate+now"));
+            Assert.Equal("\"Password reset message needs to be set.\"", Get("/Settings/CheckPasswordResetMessage?passwordResetMessage="));
+            Assert.Equal("\"Old password is required.\"", Get("/Settings/CheckOldPass?oldPassword="));
         }
 
         [Fact]

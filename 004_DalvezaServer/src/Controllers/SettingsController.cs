@@ -158,7 +158,7 @@ namespace Dalveza.Server.Controllers
                 return Json(true);
             }
 
-            return Json("Old username is required.");
+            return Json("Old password is required.");
         }
         
         /// <summary>
@@ -312,12 +312,12 @@ namespace Dalveza.Server.Controllers
         {
             if (String.IsNullOrWhiteSpace(userActivationMessage))
             {
-                return Json("Password reset message needs to be set.");
+                return Json("User activation message needs to be set.");
             }
 
             if (!userActivationMessage.Contains("${ACTIVATION_URL}"))
             {
-                return Json("Password reset message needs to contain ${ACTIVATION_URL}.");
+                return Json("User activation message needs to contain ${ACTIVATION_URL}.");
             }
 
             return Json(true);
@@ -332,12 +332,12 @@ namespace Dalveza.Server.Controllers
         {
             if (String.IsNullOrWhiteSpace(passwordResetMessage))
             {
-                return Json("User activation message needs to be set.");
+                return Json("Password reset message needs to be set.");
             }
 
             if (!passwordResetMessage.Contains("${RESET_PASSWORD_URL}"))
             {
-                return Json("User activation message needs to contain ${RESET_PASSWORD_URL}.");
+                return Json("Password reset message needs to contain ${RESET_PASSWORD_URL}.");
             }
 
             return Json(true);

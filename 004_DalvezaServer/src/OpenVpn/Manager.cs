@@ -118,7 +118,8 @@ namespace Dalveza.Server.OpenVpn {
                 _lastBytesOut = e.BytesOut;
 
                 foreach (var client in Clients.Values.Where(c => c.Connected)) {
-                    var user = context.Users.FirstOrDefault(u => u.Username == client.Username);
+                    var username = client.Environment.GetValueOrDefault("username");
+                    var user = context.Users.FirstOrDefault(u => u.Username == username);
                     if (user == null) {
                         continue;
                     }
