@@ -19,7 +19,7 @@ namespace Dalveza.Logger.macOS
         public const string TimeFormatUtc = "utc";
         public const string TimeFormatLcl = "lcl";
 
-        private readonly int clientFd;
+        private int clientFd;
         private IntPtr ctx;
         private Dictionary<string, int> fileDescriptors;
 
@@ -68,17 +68,18 @@ namespace Dalveza.Logger.macOS
                         throw new Exception("Could not create client.");
                     }
 
-                    if (Extern.asl_add_log_file(this.ctx, this.clientFd) != 0)
-                    {
-                        // The descriptor is closed before throwing so it does not outlive the
-                        // failed constructor.
-                        Extern.close(this.clientFd);
-                        throw new Exception("Could not create client.");
-                    }
-
                     this.ctx = Extern.asl_open_from_file(this.clientFd, identifier, facility);
                     if (this.ctx == IntPtr.Zero)
                     {
+                        this.Close();
+                        throw new Exception("Could not create client.");
+                    }
+
+                    if (Extern.asl_add_log_file(this.ctx, this.clientFd) != 0)
+                    {
+                        // The client and descriptor are closed before throwing so they do not
+                        // outlive the failed constructor.
+                        this.Close();
                         throw new Exception("Could not create client.");
                     }
 
@@ -94,7 +95,7 @@ namespace Dalveza.Logger.macOS
         {
             this.ctx = Extern.asl_open_path(path, AslFileOption.Read |
                                            AslFileOption.Write | AslFileOption.CreateStore);
-
+            this.fileDescriptors = new Dictionary<string, int>();
         }
 
         public void Close()
@@ -122,6 +123,7 @@ namespace Dalveza.Logger.macOS
             if (this.clientFd > 0)
             {
                 Extern.close(this.clientFd);
+                this.clientFd = 0;
             }
         }
 
@@ -244,8 +246,14 @@ namespace Dalveza.Logger.macOS
                 return false;
             }
 
-            // The descriptor stays open and recorded, and Close still closes it.
-            return Extern.asl_remove_log_file(this.ctx, fd) == 0;
+            // A removed file is closed and forgotten, so AddLogFile can add its path again.
+            if (Extern.asl_remove_log_file(this.ctx, fd) != 0)
+            {
+                return false;
+            }
+
+            Extern.close(fd);
+            return this.fileDescriptors.Remove(path);
         }
 
         public FilterMask SetFilter(FilterMask filter)

@@ -332,6 +332,9 @@ namespace Dalveza.Server
                         File.Delete(PrivateCaKeyFile);
                     }
 
+                    // A new CA invalidates the server certificate, so it is made again below.
+                    File.Delete(Path.Combine(CaDirectory, "server.crt"));
+
                     Logger.Logger.WriteLine(LogLevels.Info, "ixlera.server",
                         "Generating CA certificate, will take a long time!");
 
@@ -379,8 +382,8 @@ namespace Dalveza.Server
 
                 PrivateKeyFile = Path.Combine(CaDirectory, "server.key");
                 CertificateFile = Path.Combine(CaDirectory, "server.crt");
-                // The server key and certificate are handled as a pair in the same way.
-                // Regenerating them does not touch the CA.
+                // The server key and certificate are handled as a pair in the same way, and are
+                // also made again after a new CA. Regenerating them does not touch the CA.
                 if (!File.Exists(PrivateKeyFile) ||
                     new FileInfo(PrivateKeyFile).Length == 0 ||
                     !File.Exists(CertificateFile) ||

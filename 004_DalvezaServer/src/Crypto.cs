@@ -10,9 +10,9 @@ namespace Dalveza.Server
 {
     /// <summary>
     /// Static helpers that drive the external Easy-RSA script and OpenSSL binary, keeping all CA
-    /// state as files under EasyRsaDirectory. Every child process is awaited with WaitForExit but
-    /// its exit code is never checked, so callers learn of a failed step only when a later file
-    /// read throws.
+    /// state as files under EasyRsaDirectory. Every child process is awaited with WaitForExit, and
+    /// only the revoke checks its exit code, so callers learn of another failed step only when a
+    /// later file read throws.
     /// </summary>
     public static class Crypto
     {
@@ -272,7 +272,7 @@ namespace Dalveza.Server
                 directoryInfo.Create();
             }
 
-            Process process = new Process {
+            using Process process = new Process {
                 EnableRaisingEvents = false
             };
             // On Windows every backslash in the PKI path is doubled before being handed to the
@@ -323,7 +323,7 @@ namespace Dalveza.Server
                 InitializePki();
             }
             
-            Process process = new Process {
+            using Process process = new Process {
                 EnableRaisingEvents = false
             };
             process.StartInfo.Environment.Add("EASYRSA_PKI", RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? EasyRsaDirectory.Replace(@"\", @"\\") : EasyRsaDirectory);
@@ -357,7 +357,7 @@ namespace Dalveza.Server
                 InitializePki();
             }
             
-            var process = new Process {
+            using var process = new Process {
                 EnableRaisingEvents = false
             };
             process.StartInfo.Environment.Add("EASYRSA_PKI", RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? EasyRsaDirectory.Replace(@"\", @"\\") : EasyRsaDirectory);
@@ -402,7 +402,7 @@ namespace Dalveza.Server
                 InitializePki();
             }
             
-            var process = new Process {
+            using var process = new Process {
                 EnableRaisingEvents = false
             };
             process.StartInfo.Environment.Add("EASYRSA_PKI", RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? EasyRsaDirectory.Replace(@"\", @"/") : EasyRsaDirectory);
@@ -423,8 +423,8 @@ namespace Dalveza.Server
            
             Logger.Logger.WriteLine(LogLevels.Trace, "ixlera.server.crypto", $"Working directory set to {process.StartInfo.WorkingDirectory}");
             
-            if (File.Exists(Path.Combine(EasyRsaDirectory, "issued", $"{fileName}.key"))) {
-                File.Delete(Path.Combine(EasyRsaDirectory, "issued", $"{fileName}.key"));
+            if (File.Exists(Path.Combine(EasyRsaDirectory, "issued", $"{fileName}.crt"))) {
+                File.Delete(Path.Combine(EasyRsaDirectory, "issued", $"{fileName}.crt"));
             }
 
             process.Start();
@@ -499,10 +499,10 @@ namespace Dalveza.Server
             }
             
             // GetTempFileName creates an empty file, while OpenSSL writes a sibling file named
-            // with ".pem" appended. Both are left on disk after this returns.
+            // with ".pem" appended. Both are deleted once read.
             string tempFile = Path.GetTempFileName();
             
-            Process process = new Process() {
+            using Process process = new Process() {
                 EnableRaisingEvents = false,
                 StartInfo = {
                     CreateNoWindow = true,
@@ -520,14 +520,18 @@ namespace Dalveza.Server
             process.Start();
             process.WaitForExit();
             
-            using StreamReader tempFileReader = new StreamReader(tempFile + ".pem");
-            return tempFileReader.ReadToEnd();
+            try {
+                using StreamReader tempFileReader = new StreamReader(tempFile + ".pem");
+                return tempFileReader.ReadToEnd();
+            } finally {
+                File.Delete(tempFile);
+                File.Delete(tempFile + ".pem");
+            }
         }
         
         /// <summary>
-        /// Revokes by the certificate name in username, then deletes the key, request and
-        /// certificate files named by userId. The two names have to match the fileName used at
-        /// issue time for the revoke and the cleanup to apply to the same certificate.
+        /// Revokes the certificate issued under the name userId, then deletes its key, request and
+        /// certificate files. A failed revoke throws and deletes nothing.
         /// </summary>
         public static void RevokeCertificate(string username, int userId) {
             Logger.Logger.WriteLine(LogLevels.Info, "ixlera.server.crypto", "Signing request");
@@ -535,7 +539,7 @@ namespace Dalveza.Server
                 InitializePki();
             }
             
-            var process = new Process {
+            using var process = new Process {
                 EnableRaisingEvents = false
             };
             process.StartInfo.Environment.Add("EASYRSA_PKI", RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? EasyRsaDirectory.Replace(@"\", @"/") : EasyRsaDirectory);
@@ -545,7 +549,7 @@ namespace Dalveza.Server
             process.StartInfo.RedirectStandardOutput = false;
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.WorkingDirectory = EasyRsaDirectory;
-            process.StartInfo.Arguments = $"--batch revoke \"{EscapeArgument(username)}\"";
+            process.StartInfo.Arguments = $"--batch revoke \"{userId}\"";
             
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
                 process.StartInfo.FileName = MkShPath;
@@ -558,8 +562,11 @@ namespace Dalveza.Server
 
             process.Start();
             process.WaitForExit();
+            if (process.ExitCode != 0) {
+                throw new ApplicationException("Cannot revoke certificate.");
+            }
             
-            // These deletions run whatever the revoke's outcome was.
+            // These deletions run only after a successful revoke.
             if (File.Exists(Path.Combine(EasyRsaDirectory, "private", $"{userId}.key"))) {
                 File.Delete(Path.Combine(EasyRsaDirectory, "private", $"{userId}.key"));
             }

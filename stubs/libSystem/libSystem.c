@@ -120,15 +120,26 @@ void *asl_open(const char *ident, const char *facility, unsigned int opts)
     return client;
 }
 
+/* A client's files are a set: adding a file again replaces its settings. */
 int asl_add_output_file(void *obj, int fd, const char *message_format, const char *time_format, int filter, int encoding)
 {
     object *client = client_or_default(obj);
-    if (fd < 0 || client->count >= MAX_FILES) {
+    int i = 0;
+    while (i < client->count && client->files[i].fd != fd) {
+        i++;
+    }
+    if (fd < 0 || i >= MAX_FILES) {
         errno = EINVAL;
         return -1;
     }
-    client->files[client->count++] = (output) { fd, filter, encoding, strdup(message_format ? message_format : "std"),
-                                                strdup(time_format ? time_format : "lcl") };
+    if (i < client->count) {
+        free(client->files[i].message_format);
+        free(client->files[i].time_format);
+    } else {
+        client->count++;
+    }
+    client->files[i] = (output) { fd, filter, encoding, strdup(message_format ? message_format : "std"),
+                                  strdup(time_format ? time_format : "lcl") };
     return 0;
 }
 

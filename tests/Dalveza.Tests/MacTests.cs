@@ -19,6 +19,7 @@ namespace Dalveza.Tests
             var main = Path.GetTempFileName();
             var extra = Path.GetTempFileName();
             var log = new AppleSystemLog("asl-test", "user", main, FileMode.Create);
+            AppleSystemLog.Log(LogLevels.Error, "for the default client, not this file");
             log.Log(null, LogLevels.Warning, "{0}% full", 93);
             Assert.True(log.Set("Project", "Dalveza"));
             Assert.Equal("Dalveza", log.Get("Project"));
@@ -32,6 +33,12 @@ namespace Dalveza.Tests
             Assert.False(log.RemoveLogFile("/nonexistent"));
             log.Log(null, LogLevels.Error, "second error");
             log.Close();
+            // Closing again, as the finalizer does, leaves a descriptor opened since alone.
+            using (var other = File.OpenHandle(Path.GetTempFileName(), FileMode.Open, FileAccess.Write))
+            {
+                log.Close();
+                RandomAccess.Write(other, new byte[] { 1 }, 0);
+            }
 
             var lines = File.ReadAllLines(main);
             Assert.Equal(4, lines.Length);
@@ -61,9 +68,11 @@ namespace Dalveza.Tests
 
             var store = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             var byPath = new AppleSystemLog(store);
+            Assert.True(byPath.AddLogFile(file, FileMode.Truncate));
             byPath.Log(null, LogLevels.Debug, "stored");
             byPath.Close();
             Assert.EndsWith("<Debug>: stored", File.ReadAllText(store).TrimEnd());
+            Assert.EndsWith("<Debug>: stored", File.ReadAllText(file).TrimEnd());
         }
 
         [Fact]

@@ -112,6 +112,9 @@ namespace Dalveza.Tests
 
         private static void AddUser(string username, string password, bool activated)
         {
+            // The password is hashed as the server's settings say (no LDAP here); this process
+            // may have read an older settings.json before Step01 wiped it.
+            Settings.Instance.CurrentSettings.UseLdap = false;
             using var context = new DalvezaContext();
             context.Users.Add(new UserModel { Username = username, Password = password, Email = username + "@example.org", Activated = activated });
             context.SaveChanges();
@@ -266,7 +269,10 @@ namespace Dalveza.Tests
             Assert.Matches("<td>[1-9]\\d* in, [1-9]\\d* out</td>", page);
             var id = Regex.Match(page, "/Clients/Kill/(\\d+)").Groups[1].Value;
 
-            Assert.Equal(HttpStatusCode.Redirect, Send(HttpMethod.Get, "/Clients/Kill/" + id, _admin).StatusCode);
+            // Only a form post from the panel kills a client.
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, Send(HttpMethod.Get, "/Clients/Kill/" + id, _admin).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "/Clients/Kill/" + id, _admin).StatusCode);
+            Assert.Equal(HttpStatusCode.Redirect, Post("/Clients/Kill/" + id, new Dictionary<string, string>()).StatusCode);
             Support.WaitFor(() => !Get("/Clients").Contains("/Clients/Kill/" + id + "\""), 10, "the client to be disconnected");
         }
 
@@ -353,10 +359,24 @@ namespace Dalveza.Tests
             Crypto.GenerateKeyAndCsr("someone", "42");
             Crypto.SignRequest(false, "42");
             Assert.Contains("someone", Crypto.ReadCertificate("42"));
-            Crypto.RevokeCertificate("42", 42);
+            Crypto.RevokeCertificate("someone", 42);
             Assert.Contains(File.ReadAllLines(Path.Combine(DataDirectory, "easyrsa", "index.txt")), line => line.StartsWith("R") && line.EndsWith("/CN=someone"));
             Assert.False(File.Exists(Path.Combine(DataDirectory, "easyrsa", "issued", "42.crt")));
             Assert.False(File.Exists(Path.Combine(DataDirectory, "easyrsa", "private", "42.key")));
+
+            // A failed revoke (nothing was issued) keeps the files.
+            Crypto.GenerateKeyAndCsr("unsigned", "43");
+            Assert.Throws<ApplicationException>(() => Crypto.RevokeCertificate("unsigned", 43));
+            Assert.True(File.Exists(Path.Combine(DataDirectory, "easyrsa", "private", "43.key")));
+        }
+
+        [Fact]
+        public void Step16_A_new_CA_gets_a_server_certificate_of_its_own()
+        {
+            Directory.Delete(Path.Combine(DataDirectory, "easyrsa"), true);
+            File.Delete(Path.Combine(DataDirectory, "CA", "ca.crt"));
+            StartServer();
+            Assert.Contains("OK", Support.Run("openssl", "verify", "-CAfile", Path.Combine(DataDirectory, "CA", "ca.crt"), Path.Combine(DataDirectory, "CA", "server.crt")));
         }
     }
 }

@@ -33,6 +33,8 @@ namespace Dalveza.Server.Controllers
             return View(Core.ServerProcess.Manager.Clients.Values.OrderBy(c => c.ClientId));
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult Kill(uint? id)
         {
             if (!Settings.Instance.PasswordInitialized)

@@ -164,12 +164,13 @@ namespace Dalveza.Server.Models
         public bool UseTlsCrypt { get; set; }
 
         /// <summary>
-        /// MemberwiseClone is shallow. SelectedTlsCiphers stays the same array instance in both
-        /// copies, so changing its elements affects the original too.
+        /// MemberwiseClone is shallow, so SelectedTlsCiphers gets an array of its own in the copy.
         /// </summary>
         public SettingsModel DeepCopy()
         {
-            return (SettingsModel) MemberwiseClone();
+            var copy = (SettingsModel) MemberwiseClone();
+            copy.SelectedTlsCiphers = (string[]) SelectedTlsCiphers?.Clone();
+            return copy;
         }
 
         /// <summary>

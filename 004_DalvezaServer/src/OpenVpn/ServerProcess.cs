@@ -36,9 +36,10 @@ namespace Dalveza.Server.OpenVpn {
                 }
 
                 int i = 0;
-                // The loop does not sleep, so the 15 tries cost almost nothing and only cover a
-                // version that is already arriving.
-                while (string.IsNullOrWhiteSpace(_management?.Version.Application) && i < 15) {
+                // Once management exists, each of the 15 tries waits 100 ms, so a version that
+                // arrives within about 1.5 s is still returned.
+                while (_management != null && string.IsNullOrWhiteSpace(_management.Version.Application) && i < 15) {
+                    Thread.Sleep(100);
                     i++;
                 }
 
