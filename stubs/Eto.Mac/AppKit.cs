@@ -1,5 +1,5 @@
-// Plain stand-in for the Xamarin.Mac members that 001 calls (macOS's AppKit and CoreFoundation
-// are not to be had here): the views keep what is set on them, so it can be read back.
+// Plain stand-in for the Xamarin.Mac members that Dalveza.Client.XamMac calls (macOS's AppKit and
+// CoreFoundation are not to be had here): the views keep what is set on them, so it can be read back.
 using System;
 using System.Runtime.InteropServices;
 

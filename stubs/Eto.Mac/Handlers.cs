@@ -1,5 +1,5 @@
-// Plain stand-in for the Eto.Mac handlers that 001 styles (Eto's Mac platform is not to be had
-// here). They implement Eto's Widget.IHandler, so Eto's style provider applies styles to them.
+// Plain stand-in for the Eto.Mac handlers that Dalveza.Client.XamMac styles (Eto's Mac platform is not
+// to be had here). They implement Eto's Widget.IHandler, so Eto's style provider applies styles to them.
 using System;
 using AppKit;
 using Eto;

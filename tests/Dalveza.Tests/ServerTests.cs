@@ -26,7 +26,7 @@ namespace Dalveza.Tests
     {
         private const string DataDirectory = "/etc/com.ixlera.server";
         private const string LogFile = "/var/log/com.ixlera.server/ixlera-server.log";
-        private static readonly string ServerDirectory = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Dalveza.Tests"), "004_DalvezaServer");
+        private static readonly string ServerDirectory = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Dalveza.Tests"), "Dalveza.Server");
         private static readonly string ServerOutput = Path.Combine(Path.GetTempPath(), "dalveza-server.out");
         private static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri("http://127.0.0.1:5000") };
         private static (string, string) _admin = ("anything", "at-all");
