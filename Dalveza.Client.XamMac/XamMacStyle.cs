@@ -16,25 +16,25 @@ namespace Dalveza.Client.XamMac
         /// Reordering these pairs changes which appearance is shown.
         /// </summary>
         public static void AddStyles() {
-            Style.Add < DialogHandler > ("settingsView", settingsViewHandler);
-            Style.Add < DialogHandler > ("settingsView", settingsViewHandlerDark);
+            Style.Add<DialogHandler>("settingsView", settingsViewHandler);
+            Style.Add<DialogHandler>("settingsView", settingsViewHandlerDark);
 
-            Style.Add < FormHandler > ("mainView", mainViewHandler);
-            Style.Add < FormHandler > ("mainView", mainViewHandlerDark);
+            Style.Add<FormHandler>("mainView", mainViewHandler);
+            Style.Add<FormHandler>("mainView", mainViewHandlerDark);
 
-            Style.Add < PanelHandler > ("mainViewPanel", mainViewPanelHandler);
-            Style.Add < PanelHandler > ("mainViewPanel", mainViewPanelHandlerDark);
+            Style.Add<PanelHandler>("mainViewPanel", mainViewPanelHandler);
+            Style.Add<PanelHandler>("mainViewPanel", mainViewPanelHandlerDark);
 
-            Style.Add < ButtonHandler > ("mainViewSettingsButton", mainViewSettingsButtonHandler);
-            Style.Add < ButtonHandler > ("mainViewSettingsButton", mainViewSettingsButtonHandlerDark);
+            Style.Add<ButtonHandler>("mainViewSettingsButton", mainViewSettingsButtonHandler);
+            Style.Add<ButtonHandler>("mainViewSettingsButton", mainViewSettingsButtonHandlerDark);
 
             // The connect and disconnect buttons have no dark handler, so they never set an
             // appearance themselves.
-            Style.Add < ButtonHandler > ("mainViewConnectButton", mainViewConnectButtonHandler);
-            Style.Add < ButtonHandler > ("mainViewDisconnectButton", mainViewDisconnectButtonHandler);
+            Style.Add<ButtonHandler>("mainViewConnectButton", mainViewConnectButtonHandler);
+            Style.Add<ButtonHandler>("mainViewDisconnectButton", mainViewDisconnectButtonHandler);
 
-            Style.Add < ButtonHandler > ("settingsViewCancelButton", settingsViewCancelButtonHandler);
-            Style.Add < ButtonHandler > ("settingsViewCancelButton", settingsViewCancelButtonHandlerDark);
+            Style.Add<ButtonHandler>("settingsViewCancelButton", settingsViewCancelButtonHandler);
+            Style.Add<ButtonHandler>("settingsViewCancelButton", settingsViewCancelButtonHandlerDark);
         }
         private static void settingsViewHandler(Eto.Mac.Forms.DialogHandler widget) {
             // Setting the appearance on the dialog's window applies it to every view in that
