@@ -197,7 +197,7 @@ namespace Dalveza.OpenVpn {
               "DISCONNECT" => ClientActions.Disconnected,
               _ => ClientActions.None
             };
-            _pendingClient = _pendingClientAction == ClientActions.None ? null : new ClientEventArgs(uint.Parse(parts[1]), parts.Length > 2 ? uint.Parse(parts[2]) : (uint?) null, new Dictionary<string, string>());
+            _pendingClient = _pendingClientAction == ClientActions.None ? null : new ClientEventArgs(uint.Parse(parts[1]), parts.Length > 2 ? uint.Parse(parts[2]) : null, new Dictionary<string, string>());
           }
           break;
       }
@@ -267,7 +267,7 @@ namespace Dalveza.OpenVpn {
         default: return null;
       }
       string Field(int i) => p.Length > i && p[i].Length > 0 ? p[i] : null;
-      ushort? Port(int i) => ushort.TryParse(Field(i), out ushort port) ? port : (ushort?) null;
+      ushort? Port(int i) => ushort.TryParse(Field(i), out ushort port) ? port : null;
       return new State(ulong.Parse(p[0]), name, Field(2), Field(3), Field(4), Port(5), Field(6), Port(7), Field(8));
     }
 

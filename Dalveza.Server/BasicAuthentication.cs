@@ -25,12 +25,10 @@ namespace Dalveza.Server
                 string.IsNullOrWhiteSpace(Settings.Instance.CurrentSettings.Username) ||
                 string.IsNullOrWhiteSpace(Settings.Instance.CurrentSettings.Password))
             {
-                var claimsPrincipal = new ClaimsPrincipal(new ClaimsIdentity(new List<Claim>
+                context.Principal = new ClaimsPrincipal(new ClaimsIdentity(new List<Claim>
                 {
                     new Claim(ClaimTypes.Name, context.UserName, context.Options.ClaimsIssuer)
                 }, "Basic"));
-
-                context.Principal = claimsPrincipal;
 
                 // Every page except the password change page redirects there. The check is a
                 // prefix match, so sub-paths of that page are also exempt.
@@ -52,12 +50,10 @@ namespace Dalveza.Server
                 return Task.CompletedTask;
             }
 
-            var claimsPrincipal2 = new ClaimsPrincipal(new ClaimsIdentity(new List<Claim>
+            context.Principal = new ClaimsPrincipal(new ClaimsIdentity(new List<Claim>
             {
                 new Claim(ClaimTypes.Name, context.UserName, context.Options.ClaimsIssuer)
             }, "Basic"));
-
-            context.Principal = claimsPrincipal2;
 
             return Task.CompletedTask;
         }

@@ -22,9 +22,7 @@ namespace Dalveza.Server.Helpers
 
             var saltHasher = new Rfc2898DeriveBytes(password, bytes, 50000);
 
-            var hashPassword = Convert.ToBase64String(saltHasher.GetBytes(32));
-
-            return hashPassword;
+            return Convert.ToBase64String(saltHasher.GetBytes(32));
         }
     }
 }

@@ -79,7 +79,7 @@ namespace Dalveza.Server.Models
                 _passwordResetToken = value;
                 // Setting a token stamps the issue time, and clearing it to null clears the
                 // timestamp too. Expiry checks can then rely on the two staying paired.
-                PasswordResetTokenTimestamp = value == null ? null : (DateTime?) DateTime.UtcNow;
+                PasswordResetTokenTimestamp = value == null ? null : DateTime.UtcNow;
                 LastModified = DateTime.UtcNow;
             }
         }
@@ -96,7 +96,7 @@ namespace Dalveza.Server.Models
                 if (value == _activationToken)
                     return;
                 _activationToken = value;
-                ActivationTokenTimestamp = value == null ? null : (DateTime?) DateTime.UtcNow;
+                ActivationTokenTimestamp = value == null ? null : DateTime.UtcNow;
                 LastModified = DateTime.UtcNow;
             }
         }
@@ -131,7 +131,7 @@ namespace Dalveza.Server.Models
                 if (value == _otpResetToken)
                     return;
                 _otpResetToken = value;
-                OtpResetTokenTimestamp = value == null ? null : (DateTime?) DateTime.UtcNow;
+                OtpResetTokenTimestamp = value == null ? null : DateTime.UtcNow;
                 LastModified = DateTime.UtcNow;
             }
         }
