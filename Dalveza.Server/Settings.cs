@@ -43,7 +43,7 @@ namespace Dalveza.Server
                 CertificatesSubject = "Certificates",
                 SmtpServerPort = 587,
                 SelectedTlsCiphers = new string[0],
-                LogLevel = 4,
+                LogLevel = (int) LogLevels.Warning,
                 LdapServerPort = 389,
                 LdapPassAttr = "userPassword"
             };

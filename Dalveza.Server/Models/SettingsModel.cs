@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using Dalveza.OpenVpn;
 using Microsoft.AspNetCore.Mvc;
+using LogLevels = Dalveza.Logger.LogLevels;
 
 namespace Dalveza.Server.Models
 {
@@ -120,7 +121,7 @@ namespace Dalveza.Server.Models
         [DisplayName("New hope named parameter.")]
         public NewHopeNamedParameter NewHopeNamedParameter { get; set; }
 
-        [DefaultValue(4)]
+        [DefaultValue((int) LogLevels.Warning)]
         public int LogLevel { get; set; }
 
         public string Username { get; set; }
